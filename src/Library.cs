@@ -6,7 +6,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace SSWallpaper
@@ -61,5 +63,99 @@ namespace SSWallpaper
     {
         public int Version { get; set; }
         public List<CatalogEntry> Walls { get; set; }
+    }
+
+    /// <summary>
+    /// The imported wallpapers, kept in library.json in the library folder beside their media,
+    /// and the downloadable catalog read from the CatalogUrl setting.
+    /// </summary>
+    sealed class Library
+    {
+        public static readonly string Folder = Path.Combine(Settings.Folder, "library");
+        static string ListPath => Path.Combine(Folder, "library.json");
+        static readonly HttpClient http = new HttpClient();
+
+        public event Action Changed;
+        public List<Item> Items { get; private set; } = new List<Item>();
+        public List<CatalogEntry> Catalog { get; private set; } = new List<CatalogEntry>();
+
+        static Uri CatalogUri => new Uri(System.Configuration.ConfigurationManager.AppSettings["CatalogUrl"]);
+
+        public void Load()
+        {
+            try { Items = new JavaScriptSerializer().Deserialize<List<Item>>(File.ReadAllText(ListPath)) ?? new List<Item>(); }
+            catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException) { }
+            catch (Exception e) { Log.Error("library", e); }
+        }
+
+        void Save()
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(ListPath, Settings.ToJson(Items));
+        }
+
+        public Item Find(string id) => Items.Find(i => i.Id == id);
+
+        public void Delete(string id)
+        {
+            var item = Find(id);
+            if (item == null) return;
+            foreach (var f in new[] { item.File, item.Poster })
+                if (!string.IsNullOrEmpty(f)) File.Delete(Path.Combine(Folder, f));
+            Items.Remove(item);
+            Save();
+            Changed?.Invoke();
+        }
+
+        public async void RefreshCatalog()
+        {
+            try
+            {
+                var doc = new JavaScriptSerializer().Deserialize<CatalogDoc>(await http.GetStringAsync(CatalogUri));
+                Catalog = doc.Walls ?? new List<CatalogEntry>();
+                Changed?.Invoke();
+            }
+            catch (Exception e) { Log.Error("catalog", e); }
+        }
+
+        public async Task<Item> Download(CatalogEntry c, int widest)
+        {
+            var have = Items.Find(i => i.CatalogId == c.Id);
+            if (have != null) return have;
+            try
+            {
+                // The smallest variant at least as wide as the widest screen, else the widest one.
+                var file = c.Files.Where(f => f.W >= widest).OrderBy(f => f.W).FirstOrDefault()
+                           ?? c.Files.OrderByDescending(f => f.W).First();
+                var url = new Uri(CatalogUri, file.Url);
+                string ext = Path.GetExtension(url.AbsolutePath).ToLowerInvariant();
+                var item = new Item
+                {
+                    Id = Guid.NewGuid().ToString("N"), Name = c.Name, Source = url.ToString(),
+                    Kind = ext == ".mp4" || ext == ".webm" ? "video" : ext == ".png" || ext == ".jpg" || ext == ".jpeg" ? "image" : "web",
+                    CatalogId = c.Id, Portrait = c.Portrait, Added = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                };
+                item.File = item.Id + ext;
+                await Fetch(url, item.File);
+                if (!string.IsNullOrEmpty(c.Poster))
+                {
+                    var poster = new Uri(CatalogUri, c.Poster);
+                    item.Poster = item.Id + "-poster" + Path.GetExtension(poster.AbsolutePath);
+                    await Fetch(poster, item.Poster);
+                }
+                Items.Add(item);
+                Save();
+                Changed?.Invoke();
+                return item;
+            }
+            catch (Exception e) { Log.Error("download " + c.Id, e); return null; }
+        }
+
+        static async Task Fetch(Uri url, string name)
+        {
+            Directory.CreateDirectory(Folder);
+            var bytes = await http.GetByteArrayAsync(url);
+            File.WriteAllBytes(Path.Combine(Folder, name), bytes);
+        }
     }
 }
