@@ -46,8 +46,7 @@ namespace SSWallpaper
         public static Settings Load()
         {
             try { return new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings(); }
-            catch (FileNotFoundException) { return new Settings(); }
-            catch (DirectoryNotFoundException) { return new Settings(); }
+            catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException) { return new Settings(); }
             catch (Exception e) { Log.Error("settings", e); return new Settings(); }
         }
 

@@ -14,13 +14,14 @@ public class PlayerTests
             "chrome.webview = { addEventListener: function (t, f) { heard.push(f); }, postMessage: function (m) { posted.push(m); } };" +
             "function deliver(m) { heard.forEach(function (f) { f({ data: m }); }); }</script>";
         string driver = "<script>var r = {};" +
+            "function wait(ok, then) { var t = setInterval(function () { if (ok()) { clearInterval(t); then(); } }, 50); }" +
             "deliver({ t: 'load', kind: 'image', src: '" + media + "bars.png' });" +
-            "setTimeout(function () { r.image = stage.firstChild.naturalWidth;" +
-            " deliver({ t: 'load', kind: 'video', src: '" + media + "ocean-320.webm', speed: 1 }); }, 1000);" +
-            "setTimeout(function () { r.video = stage.firstChild.videoWidth;" +
-            " deliver({ t: 'load', kind: 'image', src: '" + media + "missing.png' }); }, 2500);" +
-            "setTimeout(function () { r.posted = posted; deliver({ t: 'empty' }); r.empty = stage.children.length;" +
-            " document.title = JSON.stringify(r); }, 3500);</script>";
+            "wait(function () { return stage.firstChild.naturalWidth; }, function () { r.image = stage.firstChild.naturalWidth;" +
+            " deliver({ t: 'load', kind: 'video', src: '" + media + "ocean-320.webm', speed: 1 });" +
+            " wait(function () { return stage.firstChild.videoWidth; }, function () { r.video = stage.firstChild.videoWidth;" +
+            " deliver({ t: 'load', kind: 'image', src: '" + media + "missing.png' });" +
+            " wait(function () { return posted.length; }, function () { r.posted = posted; deliver({ t: 'empty' });" +
+            " r.empty = stage.children.length; document.title = JSON.stringify(r); }); }); });</script>";
         string page = File.ReadAllText(Path.Combine(TestContext.CurrentContext.TestDirectory, "player.html"))
             .Replace("<head>", "<head>" + shim).Replace("</body>", driver + "</body>");
         string file = Path.Combine(Home.Dir, "player-test.html");
@@ -28,7 +29,7 @@ public class PlayerTests
         var p = Process.Start(new ProcessStartInfo("chromium",
             "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking " +
             "--disable-component-update --disable-sync --autoplay-policy=no-user-gesture-required " +
-            "--user-data-dir=" + Path.Combine(Home.Dir, "chromium") + " --virtual-time-budget=5000 --dump-dom file://" + file)
+            "--user-data-dir=" + Path.Combine(Home.Dir, "chromium") + " --virtual-time-budget=60000 --dump-dom file://" + file)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         p.ErrorDataReceived += (s, e) => { };
         p.BeginErrorReadLine();

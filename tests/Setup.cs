@@ -74,12 +74,9 @@ public abstract class EngineTest
     internal static string[] Devices => Screen.AllScreens.Select(s => s.DeviceName).ToArray();
 
     // What each display's page was sent, as the WebView2 stand-in wrote it, since the last Take.
-    internal List<string> Take(string device)
-    {
-        var lines = output.ToString().Split('\n').Where(l => l.StartsWith("[webview2 " + device + "] post "))
-                          .Select(l => l.Substring(l.IndexOf(" post ") + 6).Trim()).ToList();
-        return lines;
-    }
+    internal List<string> Take(string device) =>
+        output.ToString().Split('\n').Where(l => l.StartsWith("[webview2 " + device + "] post "))
+              .Select(l => l.Substring(l.IndexOf(" post ") + 6).Trim()).ToList();
 
     internal void Forget() => output.GetStringBuilder().Clear();
 
