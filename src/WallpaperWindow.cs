@@ -38,6 +38,7 @@ namespace SSWallpaper
             DesktopHost.Attach(Handle, Screen.Bounds);
             await web.EnsureCoreWebView2Async();
             var core = web.CoreWebView2;
+            Directory.CreateDirectory(Library.Folder);
             core.SetVirtualHostNameToFolderMapping("media.sswallpaper", Library.Folder, CoreWebView2HostResourceAccessKind.Allow);
             core.SetVirtualHostNameToFolderMapping("app.sswallpaper", AppDomain.CurrentDomain.BaseDirectory, CoreWebView2HostResourceAccessKind.Allow);
             core.WebMessageReceived += (s, e) => Message?.Invoke(this, e.TryGetWebMessageAsString());
@@ -47,7 +48,6 @@ namespace SSWallpaper
                 foreach (var json in queue) core.PostWebMessageAsJson(json);
                 queue.Clear();
             };
-            Directory.CreateDirectory(Library.Folder);
             core.Navigate("https://app.sswallpaper/" + page);
         }
 
