@@ -55,6 +55,13 @@ namespace SSWallpaper
         /// Time of the last audio frame forwarded. OnAudio compares against it to throttle frames.
         /// </summary>
         DateTime lastAudioPost;
+        /// <summary>
+        /// Counts Rebuild calls and Dispose. A Rebuild that resumes after it has changed stops: a
+        /// newer Rebuild has closed its windows and fills the map itself, or the Engine is disposed.
+        /// </summary>
+        int rebuilds;
+        readonly EventHandler displayChanged;
+        readonly PowerModeChangedEventHandler powerChanged;
 
         /// <summary>
         /// Empty while every display plays. Otherwise it holds the reason of the first paused
@@ -75,9 +82,9 @@ namespace SSWallpaper
             rotate.Tick += (s, e) => Next();
 
             // SystemEvents fire on a separate thread, so both handlers are marshalled to the UI
-            // thread. The Task returned by Rebuild is discarded.
-            SystemEvents.DisplaySettingsChanged += (s, e) => ui.BeginInvoke((Action)(() => Rebuild()));
-            SystemEvents.PowerModeChanged += (s, e) => ui.BeginInvoke((Action)(Watch));
+            // thread. The Task returned by Rebuild is discarded. Dispose removes both handlers.
+            SystemEvents.DisplaySettingsChanged += displayChanged = (s, e) => ui.BeginInvoke((Action)(() => Rebuild()));
+            SystemEvents.PowerModeChanged += powerChanged = (s, e) => ui.BeginInvoke((Action)(Watch));
         }
 
         // ---------------------------------------------------------- lifecycle
@@ -93,6 +100,7 @@ namespace SSWallpaper
 
         async Task Rebuild()
         {
+            int rebuild = ++rebuilds;
             // Close errors are swallowed, so one broken window cannot stop the rebuild.
             foreach (var w in windows.Values) try { w.Close(); } catch { }
             windows.Clear();
@@ -111,6 +119,7 @@ namespace SSWallpaper
                 // it.
                 try { await w.Start("player.html"); }
                 catch (Exception ex) { Log.Error("window " + screen.DeviceName, ex); }
+                if (rebuild != rebuilds) return;
                 Load(w);
                 PushFx(w);
             }
@@ -455,6 +464,9 @@ namespace SSWallpaper
         public void Dispose()
         {
             watch.Stop(); rotate.Stop();
+            SystemEvents.DisplaySettingsChanged -= displayChanged;
+            SystemEvents.PowerModeChanged -= powerChanged;
+            rebuilds++;
             audio.Stop();
             foreach (var w in windows.Values) try { w.Close(); } catch { }
             windows.Clear();

@@ -23,6 +23,13 @@ public class EngineTests : EngineTest
         }
         Pump(() => engine.Library.Catalog.Count == 3);
         Assert.That(engine.Library.Catalog.Count, Is.EqualTo(3));
+
+        // Two display changes in quick succession leave one window per display.
+        var rebuild = typeof(Engine).GetMethod("Rebuild", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var first = (System.Threading.Tasks.Task)rebuild.Invoke(engine, null);
+        var second = (System.Threading.Tasks.Task)rebuild.Invoke(engine, null);
+        Pump(() => first.IsCompleted && second.IsCompleted);
+        Assert.That(Application.OpenForms.OfType<WallpaperWindow>().Count(), Is.EqualTo(2));
     }
 
     [Test]

@@ -15,10 +15,11 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         public CoreWebView2 CoreWebView2 { get; private set; }
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        // Like the real control, it finishes later on the UI thread, not within the call.
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
+            await Task.Yield();
             CoreWebView2 = new CoreWebView2(this);
-            return Task.FromResult(0);
         }
     }
 }
