@@ -165,7 +165,7 @@ namespace SSWallpaper
             // run again.
             return Parent == IntPtr.Zero ||
                    !Native.IsWindow(Parent) ||
-                   (IntPtr)Native.GetParent(hwnd) != Parent;
+                   Native.GetParent(hwnd) != Parent;
         }
 
         public static void RestoreStaticWallpaper()
