@@ -84,7 +84,7 @@ namespace SSWallpaper
             // SystemEvents fire on a separate thread, so both handlers are marshalled to the UI
             // thread. The Task returned by Rebuild is discarded. Dispose removes both handlers.
             SystemEvents.DisplaySettingsChanged += displayChanged = (s, e) => ui.BeginInvoke((Action)(() => Rebuild()));
-            SystemEvents.PowerModeChanged += powerChanged = (s, e) => ui.BeginInvoke((Action)(Watch));
+            SystemEvents.PowerModeChanged += powerChanged = (s, e) => ui.BeginInvoke((Action)Watch);
         }
 
         // ---------------------------------------------------------- lifecycle
